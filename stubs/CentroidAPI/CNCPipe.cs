@@ -58,7 +58,7 @@ public class CNCPipe
         public ReturnCode GetAcornBoardRevision(out int revision) { revision = 0; return Cnc12.Rc; }
 
         public ReturnCode GetCurrentMachinePosition(ref double[] pos)
-            => Locked(out pos, () => { Cnc12.JogStep(); return (double[])Cnc12.Machine.Clone(); });
+            => Locked(out pos, () => { Cnc12.Tick(); return (double[])Cnc12.Machine.Clone(); });
 
         public ReturnCode GetCurrentLocalPosition(ref double[] pos)
             => Locked(out pos, () => Cnc12.Origin.Select((o, i) => Cnc12.Machine[i] - o).ToArray());
@@ -69,11 +69,10 @@ public class CNCPipe
         public ReturnCode IsJobRunning(ref bool running) => Locked(out running, () => Cnc12.Running);
         public ReturnCode GetFullPathJobNameCurrent(out string path) => Locked(out path, () => Cnc12.JobFile ?? "");
 
-        /// <summary>Each read of a running job's line moves it on one line.</summary>
         public ReturnCode GetCurrentLineInfo(out int line, out int subprogram, out int stack)
         {
             subprogram = stack = 0;
-            return Locked(out line, () => { Cnc12.NextLine(); return Cnc12.Line; });
+            return Locked(out line, () => Cnc12.Line);
         }
 
         public ReturnCode GetCurrentStackLevelZeroLineInfo(out int line, out int subprogram)

@@ -52,11 +52,17 @@ public static class Cnc12
 
     internal static bool Jogging => JogKeys.Keys.Any(e => Events.GetValueOrDefault(e) == 1);
 
-    /// <summary>A latched jog key moves its axis a step per position read (a tenth when slow).</summary>
-    internal static void JogStep()
+    /// <summary>
+    /// The machine moves on at each position read: a latched jog key moves its axis a step (a
+    /// tenth when slow), and a running job runs its next line, or ends after its last one.
+    /// </summary>
+    internal static void Tick()
     {
         foreach (var (ev, k) in JogKeys)
             if (Events.GetValueOrDefault(ev) == 1) SetAxis(k.Axis, Machine[k.Axis] + k.Sign * (OutputsOn.Contains(1094) ? 0.01 : 0.1));
+        if (!Running || Hold) return;
+        if (Line < JobLines.Length) Run(JobLines[Line++]);
+        else { Running = false; Words[20] = 0; Messages.Add("Job finished"); }
     }
 
     private static void SetAxis(int axis, double v)
@@ -98,14 +104,6 @@ public static class Cnc12
         if (Running) Messages.Add("Job cancelled");
         Running = Hold = false;
         Words[20] = 0;
-    }
-
-    /// <summary>The running job moves on one line a read, and ends at its last line.</summary>
-    internal static void NextLine()
-    {
-        if (!Running || Hold) return;
-        Run(JobLines[Line++]);
-        if (Line >= JobLines.Length) { Running = false; Words[20] = 0; Messages.Add("Job finished"); }
     }
 
     /// <summary>Carries out one G-code line: X/Y/Z words in work coordinates, F, and M91/M92 homing to machine 0.</summary>
