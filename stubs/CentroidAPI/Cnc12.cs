@@ -114,7 +114,9 @@ public static class Cnc12
         {
             int axis = "XYZ".IndexOf(word[0]);
             if (word.StartsWith("M91/") || word.StartsWith("M92/"))
-                foreach (char a in word[4..]) if ("XYZ".Contains(a)) SetAxis("XYZ".IndexOf(a), 0);
+            {
+                foreach (char a in word[4..].Where(a => "XYZ".Contains(a))) SetAxis("XYZ".IndexOf(a), 0);
+            }
             else if (word.Length > 1 && double.TryParse(word[1..], NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
             {
                 if (axis >= 0) SetAxis(axis, Origin[axis] + v);
