@@ -28,7 +28,9 @@ public static class ApiDump
         if (!File.Exists(dllPath)) { Console.Error.WriteLine("Not found: " + dllPath); return 2; }
         using var fs = File.OpenRead(dllPath);
         using var pe = new PEReader(fs);
-        if (!pe.HasMetadata) { Console.Error.WriteLine("Not a .NET assembly (no metadata)."); return 3; }
+        // A file that is not a PE image at all has no metadata either.
+        bool hasMetadata; try { hasMetadata = pe.HasMetadata; } catch (BadImageFormatException) { hasMetadata = false; }
+        if (!hasMetadata) { Console.Error.WriteLine("Not a .NET assembly (no metadata)."); return 3; }
         var md = pe.GetMetadataReader();
         // All output is collected here and written in one call at the end, so an exception outside
         // the guarded signature decodes leaves nothing printed.
