@@ -27,6 +27,10 @@ public sealed class Harness : IAsyncDisposable
     private readonly HttpClient _http = new();
     private WsClient? _ws;
 
+    // Server and clients share this process, and the backends block pool threads in places
+    // (a pulse's 150 ms, an MDI run), so the pool starts with enough threads for both.
+    static Harness() => ThreadPool.SetMinThreads(16, 16);
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
@@ -134,7 +138,7 @@ public sealed class WsClient : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        try { await Socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None); } catch { }
+        try { await Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None); } catch { }
         Socket.Dispose();
     }
 }
