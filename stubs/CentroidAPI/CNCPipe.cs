@@ -25,9 +25,10 @@ public class CNCPipe
     public MessageWindow message_window { get; } = new();
     public Job job { get; } = new();
 
+    /// <summary>A read; while CNC12 is closed it times out without touching the controller.</summary>
     private static ReturnCode Locked<T>(out T value, Func<T> read)
     {
-        lock (Cnc12.Sync) { value = read(); return Cnc12.Rc; }
+        lock (Cnc12.Sync) { value = Cnc12.Closed ? default! : read(); return Cnc12.Rc; }
     }
 
     private static ReturnCode Change(Func<bool> act)
