@@ -2,6 +2,8 @@
  * What only the centroid backend does, over the CentroidAPI stand-in: controller facts, THC
  * volts, E-stop and API-restricted refusals, MDI runs, and losing and finding CNC12 again (J19).
  */
+using System.Reflection;
+using CALTENIX.MachineService;
 using CentroidAPI;
 
 namespace MachineService.Tests;
@@ -72,6 +74,27 @@ public class CentroidTests
         Assert.Equal("Nothing to run.", (string?)(await h.Post("/gotozero"))["msg"]);
         Assert.Equal("HOME X running: M91/X", (string?)(await h.Post("/home", new { axis = "x" }))["msg"]);
         Assert.Equal("Still running the previous command.", (string?)(await h.Post("/home", new { axis = "z" }))["msg"]);
+    }
+
+    [Fact]
+    public async Task A_pipe_held_by_a_read_keeps_commands_off_it()
+    {
+        await using var h = new Harness("centroid");
+        await h.Until(s => (bool)s["connected"]!);
+        // Stands for a pipe call that takes long: the pipe's lock is held from another thread.
+        var pipeLock = typeof(CentroidBackend).GetField("_pipeLock", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.Backend)!;
+        Task Hold(int ms) => Task.Run(() => { lock (pipeLock) Thread.Sleep(ms); });
+
+        var held = Hold(1500);
+        await Task.Delay(100);
+        var homes = await Task.WhenAll(h.Post("/home", new { axis = "x" }), h.Post("/home", new { axis = "z" }));
+        Assert.Equal(1, homes.Count(r => (string?)r["msg"] == "Still running the previous command."));
+        await held;
+
+        held = Hold(2500);
+        await Task.Delay(100);
+        Assert.Equal("CNC12 is busy - try again.", (string?)(await h.Post("/setzero", new { axis = "x" }))["msg"]);
+        await held;
     }
 
     [Fact]

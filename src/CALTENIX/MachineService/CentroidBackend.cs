@@ -684,6 +684,8 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
         // Commands wait up to 2 s and count as waiting presses, so a poll in progress yields to
         // them at its next YieldToJog.
         JogLock(ref acquired, timeoutMs: 2000);
+        // A pipe still held after 2 s refuses the command rather than sharing the pipe.
+        if (!acquired) return "CNC12 is busy - try again.";
         try
         {
             var pipe = _pipe;
@@ -847,7 +849,8 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
         var lines = (gcode ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Where(l => !l.StartsWith("(") && !l.StartsWith(";")).ToList();
         if (lines.Count == 0) return "Nothing to run.";
-        if (_mdiBusy) return "Still running the previous command.";
+        // Taken in one step, so two calls at once cannot both get past it.
+        if (Interlocked.Exchange(ref _mdiBusy, 1) == 1) return "Still running the previous command.";
         // An early E-stop check gives the caller an immediate refusal instead of a failure that
         // only reaches the log.
         string? blocked = WithPipe(p =>
@@ -855,10 +858,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             bool? estop = SysBit(p, MpuToPcSysVarBit.APP_BIT_IO_COMMUNICATIONS_INTERRUPTED_SIGNAL);
             return estop == true ? "E-stop" : null;
         });
-        if (blocked != null) return blocked;
-        // The flag is set before the background task starts, so a second call made straight away
-        // is turned away.
-        _mdiBusy = true;
+        if (blocked != null) { Volatile.Write(ref _mdiBusy, 0); return blocked; }
         // The caller gets null as soon as the task starts; each line's outcome is only logged.
         _ = Task.Run(() =>
         {
@@ -894,7 +894,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
                     }
                 }
             }
-            finally { _mdiBusy = false; }
+            finally { Volatile.Write(ref _mdiBusy, 0); }
         });
         return null;
     }
@@ -985,9 +985,10 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
     private List<string> _lastMessages = new();
 
     /// <summary>
-    /// The busy flag is set before the MDI task starts and cleared in its finally.
+    /// The busy flag (1 = busy) is set before the E-stop check, and cleared on a refusal or in
+    /// the MDI task's finally.
     /// </summary>
-    private volatile bool _mdiBusy;
+    private int _mdiBusy;
     /// <summary>
     /// Volatile because the fast path in JogPress reads it without the lock.
     /// </summary>

@@ -436,8 +436,9 @@ public sealed class MachineServer
             string? rej = _backend.JogPress(axis[0], dir);
             if (rej is not null)
             {
-                // A refused press also forgets any earlier jog in the tracking. Nothing is sent to
-                // the backend here, so an axis already moving is left as it is.
+                // A refused press also stops and forgets any earlier jog, so no axis keeps moving
+                // untracked by the deadman and fault releases.
+                if (_jogKey is not null) _backend.JogReleaseAll();
                 _jogKey = null;
                 return rej;
             }
@@ -697,6 +698,8 @@ public sealed class MachineServer
                 if (_jogKey is not null && _jogOwner == client.Id) JogRelease($"client {client.Id} disconnected");
                 // A close is attempted only if the socket is still open or half-closed.
                 await client.CloseAsync("bye");
+                // Disposed after the close, so the socket's resources end with the session.
+                client.Socket.Dispose();
                 // Logs the remaining count.
                 Log.Info($"Client {client.Id} disconnected ({_clients.Count} total)");
             }
@@ -1183,8 +1186,8 @@ public sealed class MachineServer
             {
                 // Starts at 100, so a missing field means 100%.
                 int pct = 100;
-                // A value that is not a number throws and is swallowed, leaving 100.
-                try { pct = (int?)b["percent"] ?? 100; } catch { }
+                // A value that is not a whole number is refused.
+                try { pct = (int?)b["percent"] ?? 100; } catch { return (false, "percent must be a whole number", null); }
                 // `actual` is what the backend reports as applied, and it is returned on failure
                 // too.
                 var ovrErr = _backend.SetFeedOverride(pct, out var actual);
