@@ -438,7 +438,7 @@ public sealed class MachineServer
             {
                 // A refused press also stops and forgets any earlier jog, so no axis keeps moving
                 // untracked by the deadman and fault releases.
-                if (_jogKey is not null) _backend.JogReleaseAll();
+                if (_jogKey is not null) JogRelease(rej);
                 _jogKey = null;
                 return rej;
             }
