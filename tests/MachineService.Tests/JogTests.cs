@@ -50,7 +50,8 @@ public class JogTests
         // /jog/stop lets go of any jog.
         await h.Post("/jog", new { axis = "x", dir = 1 });
         Assert.Equal("released", (string?)(await h.Post("/jog/stop"))["msg"]);
-        Assert.Null((await h.Snap())["jog"]!["active"]);
+        // A poll already under way may still publish the key once.
+        await h.Until(s => s["jog"]!["active"] == null, 250);
     }
 
     [Fact]
