@@ -83,16 +83,20 @@ public class CentroidTests
         await h.Until(s => (bool)s["connected"]!);
         // Stands for a pipe call that takes long: the pipe's lock is held from another thread.
         var pipeLock = typeof(CentroidBackend).GetField("_pipeLock", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(h.Backend)!;
-        Task Hold(int ms) => Task.Run(() => { lock (pipeLock) Thread.Sleep(ms); });
+        Task Hold(int ms)
+        {
+            using var got = new ManualResetEventSlim();
+            var t = Task.Run(() => { lock (pipeLock) { got.Set(); Thread.Sleep(ms); } });
+            got.Wait();
+            return t;
+        }
 
         var held = Hold(1500);
-        await Task.Delay(100);
         var homes = await Task.WhenAll(h.Post("/home", new { axis = "x" }), h.Post("/home", new { axis = "z" }));
         Assert.Equal(1, homes.Count(r => (string?)r["msg"] == "Still running the previous command."));
         await held;
 
         held = Hold(2500);
-        await Task.Delay(100);
         Assert.Equal("CNC12 is busy - try again.", (string?)(await h.Post("/setzero", new { axis = "x" }))["msg"]);
         await held;
     }
