@@ -40,8 +40,8 @@ public class JogTests
         var press = await h.Post("/jog", new { axis = "y", dir = -1 });
         Assert.Equal("y-", (string?)press["jog"]);
         Assert.Equal(300, (int)press["deadman_ms"]!);
-        await Task.Delay(300 + 50 + 100);
-        Assert.Null((await h.Snap())["jog"]!["active"]);
+        await Task.Delay(300);
+        await h.Until(s => s["jog"]!["active"] == null, 300);
         // A WebSocket client that closes lets go of its own jog.
         var ws = await h.Connect();
         await ws.Req("jog", new { axis = "z", dir = 1 });
