@@ -694,7 +694,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             return f(pipe);
         }
         catch (Exception ex) { return ex.GetType().Name + ": " + ex.Message; }
-        finally { if (acquired) Monitor.Exit(_pipeLock); }
+        finally { Monitor.Exit(_pipeLock); }
     }
 
     /// <summary>

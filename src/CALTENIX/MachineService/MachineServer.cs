@@ -439,7 +439,6 @@ public sealed class MachineServer
                 // A refused press also stops and forgets any earlier jog, so no axis keeps moving
                 // untracked by the deadman and fault releases.
                 if (_jogKey is not null) JogRelease(rej);
-                _jogKey = null;
                 return rej;
             }
             // Logs only when the direction or axis changes, so keepalives do not flood the log.
