@@ -58,13 +58,13 @@ public static class ApiDump
         }
         sb.AppendLine();
 
-        var proto = new SigNames(md);
+        var provider = new SigNames(md);
         foreach (var th in md.TypeDefinitions)
         {
             var td = md.GetTypeDefinition(th);
-            // NestedFamORAssem equals the whole visibility mask, so the masked value is exactly
-            // one visibility level; only public top-level types and nested public types pass.
-            var vis = td.Attributes & TypeAttributes.NestedFamORAssem; // isolate visibility
+            // The masked value is exactly one visibility level; only public top-level types and
+            // nested public types pass.
+            var vis = td.Attributes & TypeAttributes.VisibilityMask;
             if (vis != TypeAttributes.Public && vis != TypeAttributes.NestedPublic) continue;
             var name = FullName(md, td);
             var baseName = BaseName(md, td);
@@ -100,7 +100,7 @@ public static class ApiDump
                 string sig;
                 // Decoding is guarded per member, so one undecodable signature prints ? instead of
                 // aborting the dump; only the property's type is taken from the decoded signature.
-                try { sig = p.DecodeSignature(proto, null).ReturnType; } catch { sig = "?"; }
+                try { sig = p.DecodeSignature(provider, null).ReturnType; } catch { sig = "?"; }
                 sb.AppendLine($"    prop {sig} {md.GetString(p.Name)}");
             }
             foreach (var eh in events)
@@ -120,7 +120,7 @@ public static class ApiDump
                 if (mname.StartsWith("get_") || mname.StartsWith("set_") || mname.StartsWith("add_") || mname.StartsWith("remove_")) continue;
                 string ret = "?";
                 List<string> ptypes = new();
-                try { var ms = m.DecodeSignature(proto, null); ret = ms.ReturnType; ptypes = ms.ParameterTypes.ToList(); } catch { }
+                try { var ms = m.DecodeSignature(provider, null); ret = ms.ReturnType; ptypes = ms.ParameterTypes.ToList(); } catch { }
                 var pnames = new List<string>();
                 foreach (var ph in m.GetParameters())
                 {
