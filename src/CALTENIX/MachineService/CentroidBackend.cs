@@ -546,8 +546,8 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
         // When a press for the key already held arrives, the line above returns without touching
         // the lock. Otherwise the press waits for the pipe with no time limit and counts as
         // waiting, so reads in progress yield to it.
-        bool isNext = false;
-        JogLock(ref isNext);
+        bool taken = false;
+        JogLock(ref taken);
         try
         {
             // The pipe is copied after the lock is taken, because the poll thread may have dropped
@@ -590,25 +590,25 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
                 return ex.GetType().Name + ": " + ex.Message;
             }
         }
-        finally { if (isNext) Monitor.Exit(_pipeLock); }
+        finally { if (taken) Monitor.Exit(_pipeLock); }
     }
 
     /// <summary>Release every jog key. Waits for the pipe at most 500 ms; if the pipe could not
     /// be taken in time the release is still sent.</summary>
     public void JogReleaseAll()
     {
-        // `safe` stays false when the lock is not won within 500 ms, and then no Exit is
+        // `taken` stays false when the lock is not won within 500 ms, and then no Exit is
         // attempted.
-        bool safe = false;
+        bool taken = false;
         try
         {
-            JogLock(ref safe, timeoutMs: 500);
+            JogLock(ref taken, timeoutMs: 500);
             var pipe = _pipe;
             // A null pipe skips the release; there is nothing to send to.
             if (pipe != null) ReleaseLocked(pipe);
         }
         catch (Exception ex) { Log.Warn("Jog release failed: " + ex.Message); }
-        finally { if (safe) Monitor.Exit(_pipeLock); }
+        finally { if (taken) Monitor.Exit(_pipeLock); }
     }
 
     /// <summary>Caller must hold _pipeLock.</summary>
