@@ -128,12 +128,9 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             // Each query keeps its own return code. A failed one records null for its key instead
             // of aborting the connect.
             var rc = pipe.system.GetSoftwareVersion(ref ver);
-            var t = default(CNCPipe.Sys.MachineTypes);
-            var rcType = pipe.system.GetMachineType(out t);
-            var lic = default(CNCPipe.Sys.UnlockVersions);
-            var rcLic = pipe.system.GetUnlockVersion(out lic);
-            int acorn = 0;
-            var rcAcorn = pipe.state.GetAcornBoardRevision(out acorn);
+            var rcType = pipe.system.GetMachineType(out var t);
+            var rcLic = pipe.system.GetUnlockVersion(out var lic);
+            var rcAcorn = pipe.state.GetAcornBoardRevision(out int acorn);
 
             lock (_info)
             {
@@ -217,7 +214,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             var state = pipe.state;
 
             // ---- position ----------------------------------------------------------
-            double[] pos = System.Array.Empty<double>();
+            double[] pos = Array.Empty<double>();
             // The API fills the array by ref. It starts empty, so a reply without data still
             // reaches Axes as an empty array.
             var rc = state.GetCurrentMachinePosition(ref pos);
@@ -226,36 +223,32 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             if (Broken(rc)) return Lost("machine position");
             if (Ok(rc)) snap.Machine = Axes(pos, includeY2: true);
 
-            double[] loc = System.Array.Empty<double>();
+            double[] loc = Array.Empty<double>();
             rc = state.GetCurrentLocalPosition(ref loc);
             // Work coordinates never carry Y2; only machine coordinates map it.
             if (Ok(rc)) snap.Work = Axes(loc, includeY2: false);
 
             // ---- work coordinate system -------------------------------------------
-            var wcs = CNCPipe.Wcs.WCS.WCS_INVALID;
             // Worked example: if (int)wcs is 0, n is 1 and the label is "WCS1 (G54)"; if it is 5,
             // the label is "WCS6 (G59)"; if it is 6 or more, the label is "WCS7" and so on, with
             // no G code.
-            if (Ok(pipe.wcs.GetActiveWcs(out wcs)) && wcs != CNCPipe.Wcs.WCS.WCS_INVALID)
+            if (Ok(pipe.wcs.GetActiveWcs(out var wcs)) && wcs != CNCPipe.Wcs.WCS.WCS_INVALID)
             {
                 int n = (int)wcs + 1;
                 snap.Wcs = n <= 6 ? $"WCS{n} (G{53 + n})" : $"WCS{n}";
             }
-            var units = CNCPipe.State.UnitsOfMeasure.English;
             // Any units value other than English or Metric leaves Units as null.
-            if (Ok(state.GetUnitsOfMeasureDro(out units)))
+            if (Ok(state.GetUnitsOfMeasureDro(out var units)))
                 snap.Units = units switch { CNCPipe.State.UnitsOfMeasure.English => "in",
                                             CNCPipe.State.UnitsOfMeasure.Metric => "mm", _ => null };
 
             // Let a waiting jog press through between groups of reads.
             YieldToJog();
             // ---- feed rate / override ----------------------------------------------
-            double fr = 0;
             // Feed rate and override are set only when their reads succeed; otherwise the snapshot
             // keeps its defaults.
-            if (Ok(state.GetFeedrate(out fr))) snap.FeedRate = fr;
-            int fo = 0;
-            if (Ok(state.GetFeedrateOverride(out fo))) snap.FeedOverridePct = fo;
+            if (Ok(state.GetFeedrate(out double fr))) snap.FeedRate = fr;
+            if (Ok(state.GetFeedrateOverride(out int fo))) snap.FeedOverridePct = fo;
 
             // ---- program -----------------------------------------------------------
             YieldToJog();
@@ -263,25 +256,22 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             // gotRun records whether the run flag can be believed. When it is false, the overall
             // state below becomes "Unknown" unless a fault comes first.
             bool gotRun = Ok(state.IsJobRunning(ref running));
-            string prog = "";
             // A blank job name is treated as no job and leaves JobFile unset.
-            if (Ok(state.GetFullPathJobNameCurrent(out prog)) && !string.IsNullOrWhiteSpace(prog))
+            if (Ok(state.GetFullPathJobNameCurrent(out string prog)) && !string.IsNullOrWhiteSpace(prog))
                 snap.JobFile = prog;
             // Line / subprogram / stack of the running job; the stack-level-zero line wins
             // when it is valid. Only read mid-job.
             if (gotRun && running)
             {
-                int l = 0, si = 0, st = 0;
                 // A reported line of 0 or less is ignored, so the snapshot never shows a
                 // meaningless line number.
-                if (Ok(state.GetCurrentLineInfo(out l, out si, out st)) && l > 0)
+                if (Ok(state.GetCurrentLineInfo(out int l, out int si, out int st)) && l > 0)
                 {
                     snap.JobLine = l; snap.JobProg = si; snap.JobStack = st;
                 }
-                int l0 = 0, si0 = 0;
                 // A valid level-zero line replaces JobLine and sets JobStack to 0, but JobProg
                 // keeps the value from the call above.
-                if (Ok(state.GetCurrentStackLevelZeroLineInfo(out l0, out si0)) && l0 > 0)
+                if (Ok(state.GetCurrentStackLevelZeroLineInfo(out int l0, out _)) && l0 > 0)
                 {
                     snap.JobLine = l0; snap.JobStack = 0;
                 }
@@ -294,9 +284,8 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             state.GetFeedHoldState(ref fhs);
 
             // ---- jog state ------------------------------------------------------------
-            bool jogging = false;
             // Jogging is reported only when no job runs and this read succeeded.
-            bool jogOk = Ok(state.GetJogState(out jogging));
+            bool jogOk = Ok(state.GetJogState(out bool jogging));
 
             // ---- faults ------------------------------------------------------------
             YieldToJog();
@@ -357,10 +346,9 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             // reused in between. Math.Max makes a PollHz of 0 or less mean every tick.
             if (_msgTick++ % Math.Max(1, _cfg.PollHz) == 0)
             {
-                string[] msgs = System.Array.Empty<string>();
                 // The whole list is replaced with the last five non-blank lines; a failed fetch
                 // keeps the previous list.
-                if (Ok(pipe.message_window.GetMessages(out msgs)) && msgs != null)
+                if (Ok(pipe.message_window.GetMessages(out var msgs)) && msgs != null)
                     _lastMessages = msgs.Where(m => !string.IsNullOrWhiteSpace(m)).TakeLast(5).ToList();
             }
             snap.Messages = _lastMessages;
@@ -400,19 +388,17 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
     /// <summary>A machine parameter as a number; null if it could not be read.</summary>
     private double? Param(CNCPipe pipe, int n)
     {
-        double v = 0;
         // null means the call itself failed; a value of 0 that was read successfully still comes
         // back as 0.
-        return Ok(pipe.parameter.GetMachineParameterValue(n, out v)) ? v : (double?)null;
+        return Ok(pipe.parameter.GetMachineParameterValue(n, out double v)) ? v : null;
     }
 
     /// <summary>A PLC word value (THC scaled values). Null = unreadable.</summary>
     private double? Word(CNCPipe pipe, int w)
     {
-        int v = 0;
         // The integer word is widened to double so it can be multiplied by the volts-per-word
         // factor.
-        return Ok(pipe.plc.GetWordValue(w, out v)) ? v : (double?)null;
+        return Ok(pipe.plc.GetWordValue(w, out int v)) ? v : null;
     }
 
     /// <summary>
@@ -442,7 +428,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
 
         // Worked example: P518 = 0.5 and P525 = 2 give 1.0 volt per word; a word 20 of 1234 then
         // gives ArcVolts 1234.0. If either parameter is null, no voltage is reported.
-        double? vpw = (_p518 is { } a && _p525 is { } b) ? a * b : (double?)null;
+        double? vpw = (_p518 is { } a && _p525 is { } b) ? a * b : null;
         if (vpw is { } vp)
         {
             var aw = Word(pipe, 20);
@@ -644,7 +630,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
         }
         // The sleep runs with the lock released, so polling and other commands carry on during the
         // 150 ms press.
-        System.Threading.Thread.Sleep(150);
+        Thread.Sleep(150);
         lock (_pipeLock)
         {
             var pipe = _pipe;
@@ -712,7 +698,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
         // Only a failed press is reported. The release result is ignored and the method returns
         // success.
         if (err != null) return err;
-        System.Threading.Thread.Sleep(150);
+        Thread.Sleep(150);
         WithPipe(p => { p.plc.SetSkinEventState(ev, 0); return null; });
         return null;
     }
@@ -800,7 +786,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
             // The pulse result is ignored; the read after the short pause shows whether the key
             // took effect.
             Pulse(EvFo100, "feed override 100%");
-            System.Threading.Thread.Sleep(80);
+            Thread.Sleep(80);
             read();
         }
         // At most 30 single-step pulses are sent, stopping once cur is within 4 of the target.
@@ -808,7 +794,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
         {
             int before = cur;
             Pulse(cur < percent ? EvFoPlus : EvFoMinus, "feed override");
-            System.Threading.Thread.Sleep(60);
+            Thread.Sleep(60);
             read();
             // When a step changes nothing, the loop stops instead of using up its remaining
             // attempts.
@@ -880,7 +866,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
                     Log.Info("MDI: " + line);
                     // The short pause gives the controller time to start the line before the run
                     // flag is polled.
-                    System.Threading.Thread.Sleep(300);
+                    Thread.Sleep(300);
                     // Wait for the line to finish - bounded.
                     for (int i = 0; i < 1800; i++)
                     {
@@ -890,7 +876,7 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
                         bool running = true;
                         WithPipe(p => { p.state.IsJobRunning(ref running); return null; });
                         if (!running) break;
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                     }
                 }
             }
@@ -919,9 +905,8 @@ public sealed class CentroidBackend : IMachineBackend, IDisposable
 
     private static bool? SysBit(CNCPipe pipe, MpuToPcSysVarBit bit)
     {
-        var v = CNCPipe.Plc.IOState.IO_INVALID;
         // null covers both a failed call and a state that is neither on nor off.
-        if (!Ok(pipe.plc.GetPlcSystemVariableBit(bit, out v))) return null;
+        if (!Ok(pipe.plc.GetPlcSystemVariableBit(bit, out var v))) return null;
         return v switch { CNCPipe.Plc.IOState.IO_ON => true, CNCPipe.Plc.IOState.IO_OFF => false, _ => null };
     }
 
