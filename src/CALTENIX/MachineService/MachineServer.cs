@@ -33,7 +33,7 @@ public sealed class MachineServer
     public const int ProtocolVersion = 4;
 
     /// <summary>Commands this service implements. Anything else is rejected at the protocol level.</summary>
-    private static readonly HashSet<string> ReadOnlyCommands = new()
+    private static readonly HashSet<string> Commands = new()
     {
         "ping",
         "get_info",
@@ -681,7 +681,7 @@ public sealed class MachineServer
                     simulated = _backend.Simulated,
                     readOnly = false,
                     motion = _cfg.AllowJog,
-                    commands = ReadOnlyCommands.OrderBy(x => x).ToArray(),
+                    commands = Commands.OrderBy(x => x).ToArray(),
                     io = _cfg.Io,
                 }, ServiceConfig.Json));
                 // Returns when the client closes, the socket stops being open, or the token is
@@ -773,7 +773,7 @@ public sealed class MachineServer
             string cmd = (string?)req["cmd"] ?? "";
             // Only names listed in the command set are dispatched. The hello frame sends this same
             // list.
-            if (!ReadOnlyCommands.Contains(cmd))
+            if (!Commands.Contains(cmd))
                 return Resp(id, ok: false, error: $"command '{cmd}' not available in this service");
 
             // Each command maps to one response.
