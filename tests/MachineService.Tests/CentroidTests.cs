@@ -1,6 +1,6 @@
 /*
  * What only the centroid backend does, over the CentroidAPI stand-in: controller facts, THC
- * volts, E-stop and API-restricted refusals, MDI runs, and losing and finding CNC12 again (J19).
+ * volts, E-stop and API-restricted refusals, MDI runs, and losing and finding CNC12 again.
  */
 using System.Reflection;
 using CALTENIX.MachineService;

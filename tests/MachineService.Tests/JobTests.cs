@@ -1,5 +1,5 @@
 /*
- * Job control (J12-J18) on both backends: load, cycle start / feed hold / cycle cancel, home,
+ * Job control on both backends: load, cycle start / feed hold / cycle cancel, home,
  * part zero, go to zero, feed override, and the last job record; and the permission switches.
  */
 using System.Text.Json.Nodes;

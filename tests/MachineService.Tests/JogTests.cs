@@ -1,5 +1,5 @@
 /*
- * Press-and-hold jog and the jog panel keys (J10, J11) on both backends.
+ * Press-and-hold jog and the jog panel keys on both backends.
  */
 namespace MachineService.Tests;
 

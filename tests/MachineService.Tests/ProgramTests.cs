@@ -1,6 +1,6 @@
 /*
- * The program's own jobs, run as its users run it: the built MachineService as a process (J1-J4,
- * the last job across a restart, and a clean stop on Ctrl+C).
+ * The program's own jobs, run as its users run it: the built MachineService as a process (the API
+ * dump, a second copy, startup failures, the last job across a restart, and a clean stop on Ctrl+C).
  */
 using System.Diagnostics;
 using System.Net.Http.Json;

@@ -1,5 +1,5 @@
 /*
- * Health, access control, the live status frames and the read commands (J5-J8), on both backends.
+ * Health, access control, the live status frames and the read commands, on both backends.
  */
 using System.Net;
 using System.Net.WebSockets;

@@ -1,5 +1,5 @@
 /*
- * THC mode (J9) on both backends, and the P523 rule it rests on.
+ * THC mode on both backends, and the P523 rule it rests on.
  */
 using CALTENIX.MachineService;
 
