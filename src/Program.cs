@@ -41,7 +41,7 @@ internal class Program
             Thread.Sleep(3000);
             return 0;
         }
-        Log.Info("ValtaRen 10.0.0 starting - Owned by Calmeria LLC, Designed by Mr. Doe");
+        Log.Info($"ValtaRen {MachineServer.Version} starting - Owned by Calmeria LLC, Designed by Mr. Doe");
 
         ServiceConfig cfg;
         // With no --config flag, the settings file beside the executable is used; any load failure
