@@ -59,8 +59,8 @@ public sealed class MachineServer
     /// </summary>
     private readonly ServiceConfig _cfg;
     /// <summary>
-    /// Every machine read and write goes through this backend. The only call made while holding
-    /// `_jogLock` is `JogPress`.
+    /// Every machine read and write goes through this backend. The calls made while holding
+    /// `_jogLock` are `JogPress` and, after a refused press, `JogReleaseAll`.
     /// </summary>
     private readonly IMachineBackend _backend;
     /// <summary>
